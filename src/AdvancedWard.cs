@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
@@ -127,7 +126,7 @@ namespace AdvancedWard
             ClosePanel();
             panel.Destroy();
             // harmony is null if Awake stopped before creating it.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginGuid);
         }
 
         private void Update()
