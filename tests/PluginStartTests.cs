@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using HarmonyLib;
 using Xunit;
 
 namespace AdvancedWard.Tests
@@ -14,6 +15,16 @@ namespace AdvancedWard.Tests
             Assert.Equal(applied.Groups[2].Value, applied.Groups[1].Value);
             Assert.DoesNotContain("Error", Host.LoadLog);
             Assert.True(SharedStorage.Enabled);
+        }
+
+        [Fact]
+        public void DestroyingThePluginUnpatchesTheGame()
+        {
+            Host.Start();
+            UnityEngine.Object.Destroy(Plugin.Instance);
+            Assert.False(Harmony.HasAnyPatches(Plugin.PluginGuid));
+            Host.LoadPlugin();
+            Assert.True(Harmony.HasAnyPatches(Plugin.PluginGuid));
         }
     }
 }

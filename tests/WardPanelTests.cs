@@ -28,6 +28,7 @@ namespace AdvancedWard.Tests
             PrivateArea ward = Host.SpawnWard(new Vector3(0f, 0f, 5f), player.GetPlayerID());
             var corner = new Vector3(28f, 0f, 33f);
 
+            Assert.Contains("Shift + E", ward.GetHoverText());
             Assert.True(ward.Interact(player, false, true));
             Assert.True(GUIManager.InputBlocked);
             Widget<Button>("Shape").onClick.Invoke();
@@ -65,10 +66,24 @@ namespace AdvancedWard.Tests
             Assert.NotNull(Widget<Text>("Total: $item_wood").GetComponentInChildren<Image>().sprite);
             Assert.Null(Find(GUIManager.CustomGUIFront.transform, "Save"));
 
-            Input.Press(KeyCode.Escape);
-            Time.Step();
+            // Losing useMaterials closes it, and it no longer opens.
             Host.SetState(ward, 100L, new WardState { sharedStorage = true });
+            Time.Step();
+            Assert.False(GUIManager.InputBlocked);
+            Assert.DoesNotContain("Shift + E", ward.GetHoverText());
             ward.Interact(member, false, true);
+            Assert.False(GUIManager.InputBlocked);
+        }
+
+        [Fact]
+        public void LeavingTheAreaClosesThePanel()
+        {
+            Player player = Host.Start();
+            PrivateArea ward = Host.SpawnWard(Vector3.zero, player.GetPlayerID());
+            ward.Interact(player, false, true);
+            Assert.True(GUIManager.InputBlocked);
+            player.transform.position = new Vector3(0f, 0f, 50f);
+            Time.Step();
             Assert.False(GUIManager.InputBlocked);
         }
     }
