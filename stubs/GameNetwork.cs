@@ -77,7 +77,6 @@ public static class ZDOVars
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_inUse = "inUse".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
@@ -192,7 +191,6 @@ public class ZNetPeer
 {
     public long m_uid;
     public long m_playerID;
-    public string m_playerName = "";
     public ZDOID m_characterID = ZDOID.None;
     public ZRpc m_rpc = new ZRpc();
 }
@@ -366,9 +364,6 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && zdo.IsOwner();
 
     public void Register<T>(string name, Action<long, T> f) => functions[name.GetStableHashCode()] = f;
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters) =>
-        ZRoutedRpc.instance.InvokeRoutedRPC(targetID, zdo.m_uid, method, parameters);
 
     internal void HandleRoutedRPC(int methodHash, object[] args)
     {

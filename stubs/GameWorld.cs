@@ -284,12 +284,6 @@ public class Container : MonoBehaviour
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
 
-    public void SetInUse(bool inUse)
-    {
-        m_inUse = inUse;
-        m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
-    }
-
     public bool CheckAccess(long playerID) =>
         m_privacy == PrivacySetting.Public || (m_piece != null && m_piece.GetCreator() == playerID);
 }
@@ -633,6 +627,5 @@ public static class Session
         InventoryGui.instance = null;
         Player.m_localPlayer = null;
         GUIManager.CustomGUIFront = null;
-        GUIManager.Reset();
     }
 }

@@ -63,8 +63,6 @@ namespace Jotunn.Managers
 
         public static void BlockInput(bool block) => blockCount = Math.Max(0, blockCount + (block ? 1 : -1));
 
-        internal static void Reset() => blockCount = 0;
-
         public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position,
             float width = 0f, float height = 0f, bool draggable = true) => Widget("Woodpanel", parent, position);
 

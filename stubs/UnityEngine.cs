@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
 
-    public enum KeyCode { None, E, Escape, Mouse0 }
+    public enum KeyCode { None, Escape, Mouse0 }
 
     public class Object
     {

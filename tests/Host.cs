@@ -27,6 +27,9 @@ namespace AdvancedWard.Tests
         internal static Player Start(bool server = true, long playerId = 100L)
         {
             LoadPlugin();
+            // A frame without a session, as back at the menu: the plugin lets go of the last one.
+            Session.Stop();
+            Time.Step();
             Session.Start(server);
             if (!server) ZNet.instance.AddPeer(9999L);
             return Session.SpawnLocalPlayer(playerId, "Player" + playerId, Vector3.zero);

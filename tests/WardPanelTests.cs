@@ -59,6 +59,7 @@ namespace AdvancedWard.Tests
             Container chest = Host.Spawn("piece_chest_wood", new Vector3(3f, 0f, 5f)).GetComponent<Container>();
             chest.GetComponent<Piece>().SetCreator(100L);
             chest.GetInventory().AddItem(Host.Item("Wood", 7));
+            Host.Frames(1.1f);
 
             Assert.True(ward.Interact(member, false, true));
             Assert.Contains("chest_wood", Widget<Text>("Storage").text);
