@@ -1,6 +1,7 @@
 namespace AdvancedWard
 {
     using System.Collections.Generic;
+    using System.Linq;
     using UnityEngine;
 
     // ============================================================
@@ -132,9 +133,10 @@ namespace AdvancedWard
         // Upper bound on any ward's reach for the zone query: max size at a box corner.
         internal static float MaxBoundingRadius
         {
-            // MaxSize times a factor just above √2, so a box corner at MaxSize along both axes
-            // stays inside. For example, a MaxSize of 30 gives a bound of about 42.43.
-            get { return WardState.MaxSize * 1.4143f; }
+            // MaxSize, or a larger prefab radius that unset sizes fall back to, times a factor
+            // just above √2, so a box corner at that size along both axes stays inside. For
+            // example, a MaxSize of 40 gives a bound of about 56.57.
+            get { return Mathf.Max(WardState.MaxSize, PrefabRadius.Values.DefaultIfEmpty(0f).Max()) * 1.4143f; }
         }
 
         // Authored base radius of a player ward prefab, memoised per prefab.

@@ -222,7 +222,8 @@ namespace AdvancedWard
             {
                 edited.sharedStorage = storageToggle.isOn;
             }
-            if (Plugin.EnableInfiniteFire != null && Plugin.EnableInfiniteFire.Value)
+            // Only a list the panel shows is read back; every stored entry has its toggle there.
+            if (fuelToggles.Count > 0)
             {
                 edited.infiniteFuelStructures = fuelToggles.Where(t => t.Value.isOn).Select(t => t.Key).ToArray();
             }

@@ -49,6 +49,13 @@ namespace AdvancedWard.Tests
             finally { Plugin.MaxWardSize.Value = 100f; }
             Assert.True(ward.IsInside(Wards.At(49f, 0f), 0f));
             Assert.False(ward.IsInside(Wards.At(51f, 0f), 0f));
+
+            // A Ward left at its own 32 m radius reaches past a smaller MaxWardSize, and is found.
+            Host.SpawnWard(Wards.At(50f, 0f), 200L);
+            Plugin.MaxWardSize.Value = 20f;
+            try { Host.SetState(ward, 100L, Wards.Shape(WardShape.Circle, 20f)); }
+            finally { Plugin.MaxWardSize.Value = 100f; }
+            Assert.True(ward.IsInside(Wards.At(49f, 0f), 0f));
         }
 
         [Fact]

@@ -25,11 +25,15 @@ namespace AdvancedWard.Tests
         public void CreatorOpensChangesSavesAndClosesThePanel()
         {
             Player player = Host.Start();
-            PrivateArea ward = Host.SpawnWard(new Vector3(0f, 0f, 5f), player.GetPlayerID());
+            PrivateArea ward = Host.SpawnWard(new Vector3(0f, 0f, 5f), player.GetPlayerID(),
+                new WardState { infiniteFuelStructures = new[] { "fire_pit" } });
             var corner = new Vector3(28f, 0f, 33f);
 
             Assert.Contains("Shift + E", ward.GetHoverText());
-            Assert.True(ward.Interact(player, false, true));
+            // Infinite fuel, switched on only after the panel opened, is not shown, so Save keeps it as stored.
+            Plugin.EnableInfiniteFire.Value = false;
+            try { Assert.True(ward.Interact(player, false, true)); }
+            finally { Plugin.EnableInfiniteFire.Value = true; }
             Assert.True(GUIManager.InputBlocked);
             Widget<Button>("Shape").onClick.Invoke();
             Widget<InputField>("Radius").text = "30";
@@ -41,6 +45,7 @@ namespace AdvancedWard.Tests
 
             Widget<Button>("Save").onClick.Invoke();
             Assert.True(ward.IsInside(corner, 0f));
+            Assert.Equal(new[] { "fire_pit" }, WardState.Read(Host.Zdo(ward)).infiniteFuelStructures);
 
             Input.Press(KeyCode.Escape);
             Time.Step();
