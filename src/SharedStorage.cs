@@ -391,7 +391,7 @@ namespace AdvancedWard
                 }
                 // The timestamp is set only when a request is actually sent.
                 LastRequest[id] = now;
-                Net.SendToServer("AdvancedWard_RequestContainer", id);
+                Net.SendToServer(Net.RpcRequestContainer, id);
             }
         }
 
@@ -472,7 +472,7 @@ namespace AdvancedWard
             // Ask the current owner to hand the container over
             // (HandOverContainer, on the owner's machine).
             ZRoutedRpc.instance.InvokeRoutedRPC(currentOwner, containerId,
-                "AdvancedWard_HandOverContainer", sender);
+                Net.RpcHandOverContainer, sender);
         }
 
         // Registers the hand-over RPC on a container; only the server may order it.
@@ -483,7 +483,7 @@ namespace AdvancedWard
             {
                 return;
             }
-            view.Register<long>("AdvancedWard_HandOverContainer", delegate (long sender, long requester)
+            view.Register<long>(Net.RpcHandOverContainer, delegate (long sender, long requester)
             {
                 // Any peer could send this RPC, so only orders from the server are followed.
                 if (sender != Net.ServerUid())
