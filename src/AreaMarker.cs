@@ -73,9 +73,9 @@ namespace AdvancedWard
             // confirmed shape.
             bool preview = PreviewWard == owner.Ward && PreviewState != null;
             WardInfo.Extents(preview ? PreviewState : info.State, info.BaseRadius, out WardShape shape, out float halfWidth, out float halfDepth);
-            if (shape == WardShape.Cylinder || SegmentsField == null || CreateSegmentsMethod == null)
+            if (shape == WardShape.Circle || SegmentsField == null || CreateSegmentsMethod == null)
             {
-                // Cylinder (exactly as the base game) or unreadable internals:
+                // Circle (exactly as the base game) or unreadable internals:
                 // CircleProjector draws the circle itself.
                 projector.m_radius = halfWidth;
                 // Keeps the original gap at the new size. A half width of 20 with a 0.98 gap gives

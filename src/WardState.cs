@@ -14,13 +14,11 @@ namespace AdvancedWard
     }
 
     /// <summary>
-    /// Stored as an int in WardState.shape. Circle is the game's own round area; the marker calls
-    /// it Cylinder.
+    /// Stored as an int in WardState.shape. Circle is the game's own round area.
     /// </summary>
     internal enum WardShape
     {
         Circle = 0,
-        Cylinder = Circle,
         Square = 1,
         Rectangle = 2
     }
