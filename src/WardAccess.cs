@@ -267,29 +267,29 @@ namespace AdvancedWard
             Vector2 d = circle - box;
             // Clamping the offset in box space gives the nearest point on the box. A circle centre
             // inside the box yields a distance of 0.
-            float local_x = Mathf.Clamp(Vector2.Dot(d, x), -hx, hx);
-            float local_z = Mathf.Clamp(Vector2.Dot(d, z), -hz, hz);
-            Vector2 nearest = box + x * local_x + z * local_z;
+            float localX = Mathf.Clamp(Vector2.Dot(d, x), -hx, hx);
+            float localZ = Mathf.Clamp(Vector2.Dot(d, z), -hz, hz);
+            Vector2 nearest = box + x * localX + z * localZ;
             return (circle - nearest).magnitude < r;
         }
 
-        private static bool BoxBox(Vector2 ca, Quaternion ra, float ax, float az,
-                                   Vector2 cb, Quaternion rb, float bx, float bz)
+        private static bool BoxBox(Vector2 ca, Quaternion ra, float halfXa, float halfZa,
+                                   Vector2 cb, Quaternion rb, float halfXb, float halfZb)
         {
-            Vector2 ax_a, az_a, ax_b, az_b;
-            Axes(ra, out ax_a, out az_a);
-            Axes(rb, out ax_b, out az_b);
+            Vector2 xAxisA, zAxisA, xAxisB, zAxisB;
+            Axes(ra, out xAxisA, out zAxisA);
+            Axes(rb, out xAxisB, out zAxisB);
             Vector2 d = cb - ca;
 
             // For two rectangles, the four edge normals are enough separating axes.
-            Vector2[] axes = { ax_a, az_a, ax_b, az_b };
+            Vector2[] axes = { xAxisA, zAxisA, xAxisB, zAxisB };
             foreach (Vector2 axis in axes)
             {
                 // These are the half-extent projections onto the axis. For example, axis-aligned
                 // halves of 2 and 3 with centres 5 apart on x give 5 >= 2 + 3, so the boxes are
                 // separate.
-                float proj = ax * Mathf.Abs(Vector2.Dot(ax_a, axis)) + az * Mathf.Abs(Vector2.Dot(az_a, axis));
-                float other = bx * Mathf.Abs(Vector2.Dot(ax_b, axis)) + bz * Mathf.Abs(Vector2.Dot(az_b, axis));
+                float proj = halfXa * Mathf.Abs(Vector2.Dot(xAxisA, axis)) + halfZa * Mathf.Abs(Vector2.Dot(zAxisA, axis));
+                float other = halfXb * Mathf.Abs(Vector2.Dot(xAxisB, axis)) + halfZb * Mathf.Abs(Vector2.Dot(zAxisB, axis));
                 if (Mathf.Abs(Vector2.Dot(d, axis)) >= proj + other) return false;
             }
             return true;
