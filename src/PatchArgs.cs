@@ -52,8 +52,7 @@ namespace AdvancedWard
         {
             // Only non-abstract methods declared on the type itself are candidates.
             return GameAccess.DeclaredMethods(type)
-                .Where(method => method.Name == name && !method.IsAbstract && filter(method))
-                .Cast<MethodBase>();
+                .Where(method => method.Name == name && !method.IsAbstract && filter(method));
         }
 
         internal static bool FirstParameterIs(MethodInfo method, Type type)
